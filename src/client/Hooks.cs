@@ -45,10 +45,8 @@ public class Recorder {
     IntPtr KeyboardProc(int nCode, IntPtr wParam, IntPtr lParam) {
         int msg = wParam.ToInt32();
         Keys key = (Keys)Marshal.ReadInt32(lParam);
-        if (nCode >= 0 && key != Keys.F11) {
-            if (msg == HotkeyListener.WM_KEYDOWN || msg == HotkeyListener.WM_SYSKEYDOWN) Record(new MacroEvent { Type = "Keyboard", Key = key.ToString(), Action = "누르기" });
-            if (msg == HotkeyListener.WM_KEYUP || msg == HotkeyListener.WM_SYSKEYUP) Record(new MacroEvent { Type = "Keyboard", Key = key.ToString(), Action = "떼기" });
-        }
+        string action = msg == HotkeyListener.WM_KEYDOWN || msg == HotkeyListener.WM_SYSKEYDOWN ? "누르기" : msg == HotkeyListener.WM_KEYUP || msg == HotkeyListener.WM_SYSKEYUP ? "떼기" : null;
+        if (nCode >= 0 && key != Keys.F11 && action != null) Record(new MacroEvent { Type = "Keyboard", Key = key.ToString(), Action = action });
         return HotkeyListener.CallNextHookEx(keyboardHook, nCode, wParam, lParam);
     }
     IntPtr MouseProc(int nCode, IntPtr wParam, IntPtr lParam) {

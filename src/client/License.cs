@@ -72,10 +72,10 @@ public static class LicenseGate {
 public static class UpdateManager {
     public static bool CheckForUpdates() {
         string[] answer;
-        try { answer = LicenseGate.Post("version", "version", Assembly.GetExecutingAssembly().GetName().Version.ToString()).Split('\n'); }
+        Version current = Assembly.GetExecutingAssembly().GetName().Version, newest;
+        try { answer = LicenseGate.Post("version", "version", current.ToString()).Split('\n'); }
         catch (WebException) { return false; }
-        Version newest;
-        if (answer.Length < 2 || !Version.TryParse(answer[0].Trim(), out newest) || newest <= Assembly.GetExecutingAssembly().GetName().Version) return false;
+        if (answer.Length < 2 || !Version.TryParse(answer[0].Trim(), out newest) || newest <= current) return false;
         if (MessageBox.Show("새 버전 " + newest + "이(가) 있습니다. 지금 업데이트하시겠습니까?", "R Macro Studio 업데이트", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return false;
         Process.Start(answer[1].Trim());
         return true;
