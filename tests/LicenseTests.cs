@@ -38,6 +38,8 @@ public class LicenseTests {
             var shown = Ui.Answer(() => updating = UpdateManager.CheckForUpdates(), f => f.DialogResult = DialogResult.No);
             Assert.False(updating);
             Assert.StartsWith("R Macro Studio 업데이트: 새 버전 99.0", shown[0]);
+            Ui.Answer(() => updating = UpdateManager.CheckForUpdates(), f => f.DialogResult = DialogResult.Yes);
+            Assert.True(updating);
         }
         using (new LicenseServer("0.9", "http://127.0.0.1:1/setup.exe")) Assert.False(UpdateManager.CheckForUpdates());
         using (new LicenseServer()) Assert.False(UpdateManager.CheckForUpdates());

@@ -77,7 +77,7 @@ public static class UpdateManager {
         catch (WebException) { return false; }
         if (answer.Length < 2 || !Version.TryParse(answer[0].Trim(), out newest) || newest <= current) return false;
         if (MessageBox.Show("새 버전 " + newest + "이(가) 있습니다. 지금 업데이트하시겠습니까?", "R Macro Studio 업데이트", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return false;
-        Process.Start(answer[1].Trim());
+        if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", answer[1].Trim()); else Process.Start(answer[1].Trim());
         return true;
     }
 }
