@@ -62,6 +62,7 @@ public static class EventFactory
                 timer.Tick += delegate
                 {
                     Point cp = Cursor.Position;
+                    if (f.Bounds.Contains(cp) || x.ContainsFocus || y.ContainsFocus) return;
                     x.Value = Math.Max(x.Minimum, Math.Min(x.Maximum, cp.X));
                     y.Value = Math.Max(y.Minimum, Math.Min(y.Maximum, cp.Y));
                 };

@@ -61,6 +61,10 @@ public class PlayTests {
                 stops[i]();
                 Ui.WaitFor(() => Ui.Get<Label>(window, "statusLabel").Text == "실행 중지됨");
             }
+            // Text the layout cannot type is pasted whole (it reaches the box only where a window manager runs), never typed in part first.
+            Typing(window, "한글", Text("ab한"));
+            RunToEnd(window, 2);
+            Assert.Contains(Ui.Get<TextBox>(window, "fileBox").Text, new[] { "", "ab한" });
         });
     }
 

@@ -591,6 +591,7 @@ public class RMacroStudio : Form {
         finally { if (previous != null) { try { Clipboard.SetDataObject(previous); } catch { } } }
     }
     bool TryTypeTextByKeys(string text) {
+        foreach (char ch in text) if (ch != '\r' && ch != '\n' && VkKeyScan(ch) == -1) return false;
         foreach (char ch in text) {
             if (ch == '\r') continue;
             if (ch == '\n') {
