@@ -217,7 +217,7 @@ public static class EventFactory
             failurePanel.Controls.Add(onFailContinue);
             resultGroup.Controls.Add(failurePanel);
             Label hint = new Label { Left = 32, Top = 430, Width = 480, Height = 36, Text = "예: 클릭 후 다음 화면 이미지가 보일 때까지 2초 간격으로 5회 재확인하고, 실패하면 중지할 수 있습니다." };
-            browse.Click += delegate { using (OpenFileDialog where = new OpenFileDialog { Filter = "이미지|*.png;*.jpg;*.jpeg;*.bmp|모든 파일|*.*" }) if (where.ShowDialog(f) == DialogResult.OK) { imagePath.Text = where.FileName; imageMode.Checked = true; } };
+            browse.Click += delegate { using (OpenFileDialog dialog = new OpenFileDialog { Filter = "이미지|*.png;*.jpg;*.jpeg;*.bmp|모든 파일|*.*" }) if (dialog.ShowDialog(f) == DialogResult.OK) { imagePath.Text = dialog.FileName; imageMode.Checked = true; } };
             pick.Click += delegate
             {
                 Point p = Cursor.Position;
