@@ -412,7 +412,7 @@ public class RMacroStudio : Form {
             }
         }
         calls.Sort(delegate(Tuple<int,string> a, Tuple<int,string> b){ return a.Item1.CompareTo(b.Item1); });
-        foreach (Tuple<int,string> ch in calls) macro.Events.Add(new MacroEvent { Type = "Call", Text = ch.Item2, Parallel = false });
+        foreach (Tuple<int,string> call in calls) macro.Events.Add(new MacroEvent { Type = "Call", Text = call.Item2, Parallel = false });
     }
     string KeyNameFromVirtualKey(int vk) {
         if (vk <= 0 || vk > 255) return "";
