@@ -205,7 +205,7 @@ public class RMacroStudio : Form {
         string[] lines = File.ReadAllLines(iniPath, Encoding.Default);
         for (int i=0;i<lines.Length;i++) {
             string line = lines[i];
-            if (line.StartsWith("macroFileName=")) { string v = line.Substring(line.IndexOf('=')+1).Trim().Trim('"'); fileBox.Text = v; }
+            if (line.StartsWith("macroFileName=")) fileBox.Text = line.Substring(line.IndexOf('=')+1).Trim().Trim('"');
         }
     }
     void LoadProject() {
@@ -243,7 +243,7 @@ public class RMacroStudio : Form {
         int count = BitConverter.ToInt32(bytes, 0);
         if (count <= 0 || count > 1000) return false;
         List<int> recordOffsets = FindMacroDefinitionOffsets(bytes, count);
-        if (recordOffsets.Count >= Math.Min(count, 1)) {
+        if (recordOffsets.Count > 0) {
             List<string> knownNames = new List<string>();
             foreach (int recordOffset in recordOffsets) knownNames.Add(ReadFixedString(bytes, recordOffset, 256).Trim());
             for (int i = 0; i < recordOffsets.Count && i < count; i++) {
@@ -489,8 +489,7 @@ public class RMacroStudio : Form {
     void RefreshButtons() { statusLabel.Text = runMode.Checked ? "실행 모드" : "편집 모드"; }
     void ToggleRecording() {
         if (recorder != null) { StopRecording(); return; }
-        Macro m = new Macro { Name = "Macro Rec. " + (project.Macros.Count + 1) };
-        recordingMacro = m;
+        recordingMacro = new Macro { Name = "Macro Rec. " + (project.Macros.Count + 1) };
         recorder = new Recorder(ev => { recordingMacro.Events.Add(ev); statusLabel.Text = recordingMacro.Events.Count + "개 이벤트 기록 중"; });
         if (!recorder.Start()) { recorder = null; recordingMacro = null; statusLabel.Text = "기록 훅 시작 실패"; MessageBox.Show("키보드/마우스 기록 훅을 시작하지 못했습니다.\n프로그램을 관리자 권한으로 실행하면 해결될 수 있습니다.", "기록 오류", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; } statusLabel.Text = "기록 중... F11로 종료";
     }
@@ -685,8 +684,8 @@ public class RMacroStudio : Form {
             g.CopyFromScreen(area.Location, Point.Empty, area.Size);
             int tol = Math.Max(5, ev.Tolerance);
             int step = Math.Max(1, needle.Width / 12);
-            for (int y = 0; y <= screen.Height - needle.Height; y += Math.Max(1, step)) {
-                for (int x = 0; x <= screen.Width - needle.Width; x += Math.Max(1, step)) {
+            for (int y = 0; y <= screen.Height - needle.Height; y += step) {
+                for (int x = 0; x <= screen.Width - needle.Width; x += step) {
                     if (QuickMatch(screen, needle, x, y, tol)) return true;
                 }
             }
