@@ -593,8 +593,8 @@ public class RMacroStudio : Form {
         foreach (char ch in text) {
             if (ch == '\r') continue;
             if (ch == '\n') {
-                keybd_event(0x0D,0,0,UIntPtr.Zero);
-                keybd_event(0x0D,0,2,UIntPtr.Zero);
+                keybd_event((byte)Keys.Enter,0,0,UIntPtr.Zero);
+                keybd_event((byte)Keys.Enter,0,2,UIntPtr.Zero);
                 Thread.Sleep(5);
                 continue;
             }
@@ -602,14 +602,14 @@ public class RMacroStudio : Form {
             if (code == -1) return false;
             byte vk = (byte)(code & 0xff);
             byte shift = (byte)((code >> 8) & 0xff);
-            if ((shift & 1) != 0) keybd_event(0x10,0,0,UIntPtr.Zero);
-            if ((shift & 2) != 0) keybd_event(0x11,0,0,UIntPtr.Zero);
-            if ((shift & 4) != 0) keybd_event(0x12,0,0,UIntPtr.Zero);
+            if ((shift & 1) != 0) keybd_event((byte)Keys.ShiftKey,0,0,UIntPtr.Zero);
+            if ((shift & 2) != 0) keybd_event((byte)Keys.ControlKey,0,0,UIntPtr.Zero);
+            if ((shift & 4) != 0) keybd_event((byte)Keys.Menu,0,0,UIntPtr.Zero);
             keybd_event(vk,0,0,UIntPtr.Zero);
             keybd_event(vk,0,2,UIntPtr.Zero);
-            if ((shift & 4) != 0) keybd_event(0x12,0,2,UIntPtr.Zero);
-            if ((shift & 2) != 0) keybd_event(0x11,0,2,UIntPtr.Zero);
-            if ((shift & 1) != 0) keybd_event(0x10,0,2,UIntPtr.Zero);
+            if ((shift & 4) != 0) keybd_event((byte)Keys.Menu,0,2,UIntPtr.Zero);
+            if ((shift & 2) != 0) keybd_event((byte)Keys.ControlKey,0,2,UIntPtr.Zero);
+            if ((shift & 1) != 0) keybd_event((byte)Keys.ShiftKey,0,2,UIntPtr.Zero);
             Thread.Sleep(5);
         }
         return true;
@@ -645,9 +645,9 @@ public class RMacroStudio : Form {
         }
     }
     bool ModifiersMatch(MacroEvent ev) {
-        if (ev.WaitCtrl && (GetAsyncKeyState(0x11) & 0x8000) == 0) return false;
-        if (ev.WaitAlt && (GetAsyncKeyState(0x12) & 0x8000) == 0) return false;
-        if (ev.WaitShift && (GetAsyncKeyState(0x10) & 0x8000) == 0) return false;
+        if (ev.WaitCtrl && (GetAsyncKeyState((int)Keys.ControlKey) & 0x8000) == 0) return false;
+        if (ev.WaitAlt && (GetAsyncKeyState((int)Keys.Menu) & 0x8000) == 0) return false;
+        if (ev.WaitShift && (GetAsyncKeyState((int)Keys.ShiftKey) & 0x8000) == 0) return false;
         return true;
     }
     void WaitForColor(MacroEvent ev) {
