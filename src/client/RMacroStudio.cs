@@ -203,8 +203,7 @@ public class RMacroStudio : Form {
     void LoadIni() {
         if (!File.Exists(iniPath)) return;
         string[] lines = File.ReadAllLines(iniPath, Encoding.Default);
-        for (int i=0;i<lines.Length;i++) {
-            string line = lines[i];
+        foreach (string line in lines) {
             if (line.StartsWith("macroFileName=")) fileBox.Text = line.Substring(line.IndexOf('=')+1).Trim().Trim('"');
         }
     }
