@@ -598,7 +598,6 @@ public class RMacroStudio : Form {
                 continue;
             }
             short code = VkKeyScan(ch);
-            if (code == -1) return false;
             byte vk = (byte)(code & 0xff);
             byte shift = (byte)((code >> 8) & 0xff);
             if ((shift & 1) != 0) keybd_event((byte)Keys.ShiftKey,0,0,UIntPtr.Zero);
